@@ -1,0 +1,8 @@
+namespace Calbetro.Tracker.Transfer
+{
+    public class TransferPropertyAccess
+    {
+        public string Id { get; set; }
+        public TransferAccessType Access { get; set; }
+    }
+}

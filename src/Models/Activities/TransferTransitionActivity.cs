@@ -1,0 +1,7 @@
+namespace Calbetro.Tracker.Transfer
+{
+    public class TransferTransitionActivity : BaseTransferActivity
+    {
+        public TransferInstance Transition { get; set; }
+    }
+}

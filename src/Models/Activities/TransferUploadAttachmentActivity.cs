@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Calbetro.Tracker.Transfer
+{
+    public class TransferUploadAttachmentActivity : BaseTransferActivity
+    {
+        public List<TransferSourceAttachmentActivity> Sources { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Calbetro.Tracker.Transfer
+{
+    public class ApplicationImportConfig : BaseApplicationTransferConfig
+    {
+        public IEnumerable<TransferUserModel> Users { get; set; }
+    }
+}

@@ -1,0 +1,74 @@
+using System.Collections.Generic;
+using System.IO;
+using Calbetro.Logics;
+using Calbetro.Platform.Core;
+using Calbetro.Platform.Core.Names;
+using Calbetro.Platform.DomainModel;
+using Calbetro.Platform.Infrastructure;
+using Calbetro.Tracker.Core;
+using Ionic.Zip;
+
+namespace Calbetro.Tracker.Transfer
+{
+    public static class TransferHelper
+    {
+        public static void CreateApplicationZipStructure(StreamWriter writer, ZipOutputStream zip, string pathPrefix, SystemApplicationExport config, List<TransferUserModel> accountsList = null)
+        {
+            if (accountsList != null)
+            {
+                zip.PutNextEntry(Path.Combine(pathPrefix, "Users.json"));
+                ClientJsonSerializer.WriteJson(writer, accountsList);
+            }
+
+            zip.PutNextEntry(Path.Combine(pathPrefix, @"ExportConfig.json"));
+            ClientJsonSerializer.WriteJson(writer, config.Config);
+
+            zip.PutNextEntry(Path.Combine(pathPrefix, @"EmailNotification.json"));
+            ClientJsonSerializer.WriteJson(writer, config.EmailNotifications);
+
+            zip.PutNextEntry(Path.Combine(pathPrefix, @"ExportTemplates.json"));
+            ClientJsonSerializer.WriteJson(writer, config.ExportTemplates);
+
+            zip.PutNextEntry(Path.Combine(pathPrefix, @"Workflow.json"));
+            ClientJsonSerializer.WriteJson(writer, config.Workflow);
+
+            zip.PutNextEntry(Path.Combine(pathPrefix, @"Form.json"));
+            ClientJsonSerializer.WriteJson(writer, config.Form);
+
+            zip.PutNextEntry(Path.Combine(pathPrefix, @"Security.json"));
+            ClientJsonSerializer.WriteJson(writer, config.SecurityRoles);
+
+            zip.PutNextEntry(Path.Combine(pathPrefix, @"Properties.json"));
+            ClientJsonSerializer.WriteJson(writer, config.Properties);
+
+            zip.PutNextEntry(Path.Combine(pathPrefix, @"Lists.json"));
+            ClientJsonSerializer.WriteJson(writer, config.Lists);
+
+            zip.PutNextEntry(Path.Combine(pathPrefix, @"EventTriggers.json"));
+            ClientJsonSerializer.WriteJson(writer, config.EventTriggers);
+
+            var streamsPath = Path.Combine(pathPrefix, @"Streams\");
+            zip.PutNextEntry(streamsPath);
+            foreach (var stream in config.Streams)
+            {
+                zip.PutNextEntry(Path.Combine(streamsPath, stream.Key));
+                zip.Write(stream.Value, 0, stream.Value.Length);
+            }
+        }
+
+        public static QName GetContainerTypePredicate(PrototypeKind prototypeKind)
+        {
+            switch (prototypeKind)
+            {
+                case PrototypeKind.Registers:
+                    return Library.LibraryTemplate;
+                case PrototypeKind.Tasks:
+                    return Task.TaskContainerTemplate;
+                case PrototypeKind.Tracker:
+                    return Calbetro.Tracker.Core.Names.Tracker.TrackerTemplate;
+            }
+            return Container.Template;
+        }
+
+    }
+}
