@@ -18,6 +18,7 @@ namespace Calbetro.Tracker.Transfer
     using System.Collections.Generic;
     using System.Linq;
     using Texts.Text.Cmw.Tracker.Exceptions;
+    using Names = Calbetro.Platform.Core.Names;
 
     #endregion
 
@@ -85,11 +86,11 @@ namespace Calbetro.Tracker.Transfer
                             }
 
                             zip.PutNextEntry("Customization\\");
-                            zip.PutNextEntry(Path.Combine("Customization\\", "Customization.json"));
+                            zip.PutNextEntry(Path.Combine("Customization/", "Customization.json"));
                             writer.WriteJson(customization);
                             foreach (var baseConfiguration in customizationStreams)
                             {
-                                zip.PutNextEntry(Path.Combine("Customization\\", baseConfiguration.FileId));
+                                zip.PutNextEntry(Path.Combine("Customization/", baseConfiguration.FileId));
                                 zip.Write(baseConfiguration.Content, 0, baseConfiguration.Content.Length);
                             }
 
@@ -111,7 +112,7 @@ namespace Calbetro.Tracker.Transfer
             var presenter = context.Model.GetFact(applicationId, Names.Container.PrototypeId);
             var appConfiguration = _appTransferManager.GetApplicationTransferConfig(context, applicationId, presenter);
             var appUId = context.GetUId(applicationId);
-            var root = Path.Combine("Apps\\", appUId);
+            var root = Path.Combine("Apps/", appUId);
             TransferHelper.CreateApplicationZipStructure(writer, zip, root, appConfiguration);
         }
 
@@ -279,7 +280,7 @@ namespace Calbetro.Tracker.Transfer
             {
                 ParseConfiguration(file);
             }
-            catch (BadReadException)
+            catch (ZipException)
             {
                 throw new WrongImportFileFormatException();
             }
@@ -374,7 +375,7 @@ namespace Calbetro.Tracker.Transfer
                         var settings = CreateAppImportConfigurationModel();
                         if (settings == null)
                         {
-                            throw new ApplicationTransferDataMissingException(appId);
+                            throw new ApplicationTransferDataMissingException(appId, null);
                         }
 
                         if (!applicationConfigurations.Keys.Contains(appId))

@@ -1530,6 +1530,62 @@ namespace Calbetro.Tracker.Transfer
         }
 
         /// <summary>
+        ///     Конвертация в модель свойства для трансфера.
+        /// </summary>
+        public static ImportPropertyModel ToPropertyTransferModel(this PropertyConfiguration property, RequestContext context)
+        {
+            return new ImportPropertyModel
+            {
+                Id = property.Id == null ? null : property.Id.ToClientString(),
+                Name = property.Name,
+                Description = property.Description,
+                PropertyAttributes =
+                    property.PropertyAttributes == null
+                        ? null
+                        : property.PropertyAttributes.Select(x => x.ToClientString()).ToList(),
+                Variants = property.Variants,
+                PropertyPrototypes =
+                    property.PropertyPrototypes == null
+                        ? null
+                        : property.PropertyPrototypes.Select(x => x.ToClientString()).ToList(),
+                Expression = property.Expression,
+                Type = property.Type,
+                DataFormat = property.DataFormat,
+                InstanceType = GetTransferId(context, property.InstanceType),
+                TipForSourceCreation = property.TipForSourceCreation,
+                TipForTargetCreation = property.TipForTargetCreation
+            };
+        }
+
+        /// <summary>
+        ///     Конвертация из модели свойства для трансфера в конфигурацию свойства.
+        /// </summary>
+        public static PropertyConfiguration ToPropertyConfiguration(this ImportPropertyModel property, RequestContext context)
+        {
+            return new PropertyConfiguration
+            {
+                Id = property.Id == null ? null : property.Id.ToQName(),
+                Name = property.Name,
+                Description = property.Description,
+                PropertyAttributes =
+                    property.PropertyAttributes == null
+                        ? null
+                        : property.PropertyAttributes.Select(x => x.ToQName()).ToList(),
+                Variants = property.Variants,
+                PropertyPrototypes =
+                    property.PropertyPrototypes == null
+                        ? null
+                        : property.PropertyPrototypes.Select(x => x.ToQName()).ToList(),
+                Expression = property.Expression,
+                Type = property.Type,
+                DataFormat = property.DataFormat,
+                InstanceType = GetDatabaseId(context, property.InstanceType),
+                TipForSourceCreation = property.TipForSourceCreation,
+                TipForTargetCreation = property.TipForTargetCreation
+            };
+        }
+
+        /// <summary>
         /// Конвертация из TransferExportTemplateModel в DictionaryForExport.
         /// </summary>
         /// <param name="model">Модель TransferExportTemplateModel.</param>

@@ -518,6 +518,7 @@ namespace Calbetro.Tracker.Transfer
                     break;
                 case TransferHelper.ConfigFilePath:
                     configs.Config = ms.ToObject<AppConfig>();
+                    if (systemExport) break;
                     configs.Config.AppName = configuration.AppConfig.AppName;
                     configs.Config.PrototypeName = configuration.AppConfig.PrototypeName;
                     break;

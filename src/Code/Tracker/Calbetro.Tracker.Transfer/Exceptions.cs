@@ -35,6 +35,13 @@ namespace Calbetro.Tracker.Transfer
         }
     }
 
+    public class WrongImportFileFormatException : TransferException
+    {
+        public WrongImportFileFormatException() : base(TransferResources.WrongImportFileFormatException)
+        {
+        }
+    }
+
     public class WrongTransferConfigException : TransferException
     {
         public WrongTransferConfigException(string uid, string name) : base(string.Format(TransferResources.WrongConfigObjectTypeException, name, uid))

@@ -12,6 +12,17 @@ namespace Calbetro.Tracker.Transfer
 {
     public static class TransferHelper
     {
+        public const string ConfigFilePath = "ExportConfig.json";
+        public const string EmailNotificationConfigFilePath = "EmailNotification.json";
+        public const string ExportTemplatesFilePath = "ExportTemplates.json";
+        public const string WorflowConfigFilePath = "Workflow.json";
+        public const string FormFilePath = "Form.json";
+        public const string SecurityFilePath = "Security.json";
+        public const string PropertiesFilePath = "Properties.json";
+        public const string ListFilePath = "Lists.json";
+        public const string EventTriggersFilePath = "EventTriggers.json";
+        public const string UsersFilePath = "Users.json";
+
         public static void CreateApplicationZipStructure(StreamWriter writer, ZipOutputStream zip, string pathPrefix, SystemApplicationExport config, List<TransferUserModel> accountsList = null)
         {
             if (accountsList != null)
@@ -47,7 +58,7 @@ namespace Calbetro.Tracker.Transfer
             zip.PutNextEntry(Path.Combine(pathPrefix, @"EventTriggers.json"));
             ClientJsonSerializer.WriteJson(writer, config.EventTriggers);
 
-            var streamsPath = Path.Combine(pathPrefix, @"Streams\");
+            var streamsPath = Path.Combine(pathPrefix, "Streams/");
             zip.PutNextEntry(streamsPath);
             foreach (var stream in config.Streams)
             {
