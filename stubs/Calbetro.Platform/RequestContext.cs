@@ -273,7 +273,7 @@ namespace Calbetro.Platform.Core
     {
         public QName CreateSystem(RequestContext context, QName id, QName type, IDictionary<string, object> data)
         {
-            var newId = context.SetInstance(id ?? context.NewId("object"), type, RequestContext.NewUid(), data.GetValueOrDefault<string>("name"));
+            var newId = context.SetInstance(id ?? context.NewId("object"), type, null, data.GetValueOrDefault<string>("name"));
             context.Save(newId, data);
             return newId;
         }

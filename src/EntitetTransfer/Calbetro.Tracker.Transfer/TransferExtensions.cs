@@ -391,6 +391,7 @@ namespace Calbetro.Tracker.Transfer
             baseActivity.ReceiversEmails = ea.ReceiversEmails.ToList();
             baseActivity.SenderName = ea.SenderName;
             baseActivity.Subject = ea.Subject;
+            baseActivity.ConfirmBeforeSend = ea.ConfirmBeforeSend;
 
             return baseActivity;
         }

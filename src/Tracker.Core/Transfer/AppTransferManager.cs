@@ -618,7 +618,7 @@ namespace Calbetro.Tracker.Transfer
                     .ToList();
                 if (id.Any())
                 {
-                    dataset.Id = existingDatasetIds.FirstOrDefault();
+                    dataset.Id = id.FirstOrDefault();
                     datasetManager.EditConfiguration(context, dataset);
                 }
                 else datasetManager.CreateConfiguration(context, dataset);
