@@ -587,7 +587,8 @@ namespace Calbetro.Tracker.Transfer
                     importedApps.Add(resAppConfig, new ImportConfiguration
                     {
                         EventTriggers = appInstance.EventTriggers,
-                        Properties = appInstance.Properties
+                        Properties = appInstance.Properties,
+                        TransferContext = ctx.TransferContext
                     });
                 }
                 catch (Exception ex)
@@ -624,6 +625,7 @@ namespace Calbetro.Tracker.Transfer
                         {
                             continue;
                         }
+                        ctx.TransferContext = triggers.Value.TransferContext;
                         _appTransferManager.ImportEventTriggers(ctx, triggers.Value.EventTriggers, triggers.Key.PrototypeId);
                     }
                     catch (Exception ex)
@@ -756,7 +758,7 @@ namespace Calbetro.Tracker.Transfer
                     }
                     else
                     {
-                        requestorWorkspace.Id = requestor.Id;
+                        requestorWorkspace.Id = requestorWorkspaceSubject;
                         app.RequestorManager.EditRequestorWorkspace(ctx, requestorWorkspace, false);
                     }
                 }
@@ -818,6 +820,7 @@ namespace Calbetro.Tracker.Transfer
         {
             public IEnumerable<EventTriggerTransferModel> EventTriggers { get; set; }
             public IEnumerable<ImportPropertyModel> Properties { get; set; }
+            public TransferContext TransferContext { get; set; }
         }
     }
 }

@@ -313,8 +313,9 @@ namespace Calbetro.Platform.Core
 
         private static void Save(RequestContext context, RequestorWorkspace workspace)
         {
+            var saved = context.Load<RequestorWorkspace>(workspace.Id)?.Applications ?? new List<RequestorApplication>();
             foreach (var application in workspace.Applications ?? new List<RequestorApplication>())
-                application.Id = application.Id ?? context.NewId("requestorApplication");
+                application.Id = application.Id ?? saved.FirstOrDefault(x => Equals(x.Container, application.Container))?.Id ?? context.NewId("requestorApplication");
             context.SetInstance(workspace.Id, Names.Requestor.RequestorWorkspaceClass, workspace.Uid, workspace.Title);
             context.Save(workspace.Id, workspace);
         }
