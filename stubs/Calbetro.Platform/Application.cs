@@ -177,8 +177,15 @@ namespace Calbetro.Platform.Core
 
     public class TaskContainerManager
     {
+        /// <summary>A task container created without a prototypeId gets a prototype of its own, named as the container.</summary>
         public string Create(RequestContext context, string id, IDictionary<string, object> config)
         {
+            if (config.GetValueOrDefault<string>("prototypeId") == null)
+                config = new Dictionary<string, object>(config)
+                {
+                    ["prototypeId"] = Application.Instance.PrototypeManager.Create(context, null, Names.UserObject.UserObjectTemplate,
+                        new Dictionary<string, object> { { "name", config.GetValueOrDefault<string>("name") } }).LocalName
+                };
             return ContainerEditor.Create(context, Names.Task.TaskContainerTemplate, "tasks", id, config);
         }
 

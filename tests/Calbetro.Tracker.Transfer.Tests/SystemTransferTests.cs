@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Calbetro.Common;
 using Calbetro.Logics;
+using Calbetro.Platform.DomainModel;
 using Calbetro.Texts.Text.Cmw.Tracker.Exceptions;
 using Xunit;
 using Names = Calbetro.Platform.Core.Names;
@@ -54,6 +55,29 @@ namespace Calbetro.Tracker.Transfer.Tests
             // each application's triggers are imported with its own events
             var work = Json(tracker, "Workflow.json")["Events"].Single(x => (string)x["Uid"] == "ev-work");
             Assert.Equal((string)work["Id"], (string)Json(tracker, "EventTriggers.json").Single(x => (string)x["Uid"] == "trg-work")["Origin"]["RelativeId"]);
+        }
+
+        [Fact]
+        public void SystemTransfer_MovesATaskContainerToAFreshPlatform()
+        {
+            var files = Files("System", "TrackerApp=Apps/app-requests/", "LibraryApp=Apps/app-assets/", "TaskApp=Apps/app-tasks/");
+            Replace(files, "Workspaces.json", "\"app-requests\", \"app-assets\"", "\"app-requests\", \"app-assets\", \"app-tasks\"");
+            Assert.Empty(SystemTransfer.Import(Archive(files), AllParts()));
+            var export = SystemTransfer.Export();
+
+            Calbetro.Platform.Core.Application.Reset();
+            using (var context = Platform.CreateTransactionContext())
+            {
+                Platform.AccountManager.CreateAccount(context, new Dictionary<string, object> { { "id", "account.5" }, { "fullName", "Boris Lind" }, { "mbox", "boris@example.com" } });
+                context.Commit();
+            }
+            Assert.Empty(SystemTransfer.Import(new MemoryStream(export), AllParts()));
+
+            var entries = Entries(SystemTransfer.Export());
+            Assert.Equal(PrototypeKind.TaskContainer, Json(entries, "Apps/app-tasks/ExportConfig.json")["PrototypeType"].ToObject<PrototypeKind>());
+            // user.8 is Boris Lind, known here by e-mail; user.9 is not known
+            Assert.Equal(new[] { "account.5" }, Json(entries, "Apps/app-tasks/Security.json")[0]["roleMember"].ToObject<string[]>());
+            Assert.Equal(new[] { "account.5" }, Json(entries, "Apps/app-tasks/EmailNotification.json")["NotificationSettings"][0]["NotificationRecipient"].ToObject<string[]>());
         }
 
         [Fact]

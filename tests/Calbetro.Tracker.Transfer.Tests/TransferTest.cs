@@ -19,7 +19,7 @@ namespace Calbetro.Tracker.Transfer.Tests
     /// </summary>
     public abstract class TransferTest : IDisposable
     {
-        protected readonly Application Platform;
+        protected static Application Platform => Application.Instance;
         protected readonly AppTransferManager AppTransfer = new AppTransferManager();
         protected readonly SystemTransferManager SystemTransfer;
         protected readonly string Workspace;
@@ -29,7 +29,6 @@ namespace Calbetro.Tracker.Transfer.Tests
         {
             Directory.CreateDirectory(Folder);
             Application.Reset();
-            Platform = Application.Instance;
             WebConfiguration.UploadDir = Path.Combine(Folder, "upload");
             SystemTransfer = new SystemTransferManager(AppTransfer);
             using (var context = Platform.CreateTransactionContext())
