@@ -231,8 +231,8 @@ namespace Calbetro.Tracker.Transfer
         private CustomizationLogoFiles GetLogoFile(RequestContext context, string type)
         {
             var id = Guid.NewGuid().ToString("N");
-            var logoStream = Platform.Core.Application.Instance.CustomizationManager.GetLogo(context, type);
             byte[] content;
+            using (var logoStream = Platform.Core.Application.Instance.CustomizationManager.GetLogo(context, type))
             using (var memoryStream = new MemoryStream())
             {
                 memoryStream.Seek(0, SeekOrigin.Begin);
@@ -269,7 +269,7 @@ namespace Calbetro.Tracker.Transfer
             {
                 var endpointConfiguration = application.WebServiceCallManager.GetEndpointConfiguration(context, endpoint.Id);
                 var endpointConfig = endpointConfiguration?.ToTransferEndpointConfigurationModel();
-                configuration.Add(endpointConfig);
+                if (endpointConfig != null) configuration.Add(endpointConfig);
             }
             return configuration;
         }
@@ -640,7 +640,7 @@ namespace Calbetro.Tracker.Transfer
             IEnumerable<WebServiceEndpointTransferConfiguration> configuration)
         {
             var importErrors = new List<ImportError>();
-            foreach (var endpointConfig in configuration)
+            foreach (var endpointConfig in configuration.Where(x => x != null))
             {
                 try
                 {
@@ -661,7 +661,7 @@ namespace Calbetro.Tracker.Transfer
         {
             var usersMap = _appTransferManager.CreateUsersMap(ctx, transferedUsers);
             var groups = Platform.Core.Application.Instance.AccountManager.ListGroups(ctx);
-            if (groups == null)
+            if (groups == null || transferedGroups == null)
             {
                 return usersMap;
             }

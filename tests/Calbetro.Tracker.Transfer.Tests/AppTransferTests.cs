@@ -8,6 +8,7 @@ using Calbetro.Platform;
 using Calbetro.Platform.Core;
 using Calbetro.Platform.DomainModel;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Names = Calbetro.Platform.Core.Names;
 
@@ -37,6 +38,9 @@ namespace Calbetro.Tracker.Transfer.Tests
             Assert.Equal(TransferActivityType.EmailActivity, mail["Activities"][0]["ActivityType"].ToObject<TransferActivityType>());
             Assert.True((bool)mail["Activities"][0]["ConfirmBeforeSend"]);
             Assert.Equal("act-mail", (string)mail["Activities"][0]["Id"]["PersistentId"]);
+            var owner = Json(entries, "EventTriggers.json").Single(x => (string)x["Uid"] == "trg-owner");
+            Assert.Equal("prop.title", (string)owner["Activities"][1]["RestrictionRule"]["RelativeId"]);
+            Assert.Equal(JTokenType.Null, owner["Activities"][2]["Transition"].Type);
         }
 
         [Fact]
@@ -86,6 +90,20 @@ namespace Calbetro.Tracker.Transfer.Tests
         }
 
         [Fact]
+        public void ImportApp_OverExisting_KeepsTheOtherSourcesOfAList()
+        {
+            ImportApp(Archive(Files("LibraryApp")));
+            var app = ImportApp(Archive(Files("TrackerApp")));
+            var files = Files("TrackerApp");
+            Replace(files, "Lists.json", "\"SourceContainers\": [", "\"SourceContainers\": [ { \"RelativeId\": \"library.21\", \"PersistentId\": \"app-assets\" },");
+
+            ImportApp(Archive(files), app.Container);
+
+            var list = Json(ExportApp(app.Container), "Lists.json").Single();
+            Assert.Equal(new[] { "app-requests", "app-assets" }, list["SourceContainers"].Select(x => (string)x["PersistentId"]));
+        }
+
+        [Fact]
         public void ImportApp_OverExisting_ResolvesAnExistingProperty()
         {
             var app = ImportApp(Archive(Files("TrackerApp")));
@@ -103,6 +121,22 @@ namespace Calbetro.Tracker.Transfer.Tests
         }
 
         [Fact]
+        public void ImportApp_ResolvesOnlyAnExportTemplateThatTheApplicationHas()
+        {
+            var first = ImportApp(Archive(Files("TrackerApp")), resolve: ImportConflictResolveType.AbortOperation);
+            var second = ImportApp(Archive(Files("TrackerApp")));
+            var renamed = Files("TrackerApp");
+            Replace(renamed, "ExportTemplates.json", "\"Name\": \"Request card\"", "\"Name\": \"Card\"");
+            string Template(AppConfig app) => (string)Json(ExportApp(app.Container), "ExportTemplates.json").Single()["Name"];
+
+            ImportApp(Archive(renamed), second.Container, ImportConflictResolveType.UseCurrent);
+            Assert.Equal("Request card", Template(second));
+            ImportApp(Archive(renamed), second.Container, ImportConflictResolveType.Rewrite);
+            Assert.Equal("Card", Template(second));
+            Assert.Equal("Request card", Template(first));
+        }
+
+        [Fact]
         public void ImportApp_OfAnotherKindOverAnApplication_IsRefused()
         {
             var tracker = ImportApp(Archive(Files("TrackerApp")));
@@ -111,6 +145,8 @@ namespace Calbetro.Tracker.Transfer.Tests
             Assert.Equal(PrototypeKind.LibraryPrototype, Query(context => PrototypeHelper.GetKind(context, library.Container.ToQName())));
             Assert.Throws<WrongImportApplicationTypeException>(() => ImportApp(Archive(Files("LibraryApp")), tracker.Container));
             Assert.Throws<WrongImportApplicationTypeException>(() => ImportApp(Archive(Files("TrackerApp")), library.Container));
+            // a task container is made only by a system import
+            Assert.Throws<WrongImportApplicationTypeException>(() => ImportApp(Archive(Files("TaskApp"))));
         }
 
         [Fact]

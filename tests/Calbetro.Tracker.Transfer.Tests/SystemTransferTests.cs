@@ -81,6 +81,18 @@ namespace Calbetro.Tracker.Transfer.Tests
         }
 
         [Fact]
+        public void SystemImport_TakesAnArchiveWithoutGroupsOrWithAnEmptyEndpoint()
+        {
+            var files = SystemFiles();
+            files.Remove("Groups.json");
+            files["WebServiceEndpoints.json"] = Encoding.UTF8.GetBytes("[null]");
+
+            Assert.Empty(SystemTransfer.Import(Archive(files), AllParts()));
+
+            Assert.Equal(2, Query(context => Platform.ContainerManager.ListAvailableContainers(context).Count()));
+        }
+
+        [Fact]
         public void SystemImport_WithAnError_ReportsItAndKeepsNothing()
         {
             var files = SystemFiles();

@@ -349,6 +349,7 @@ namespace Calbetro.Tracker.Transfer
             baseActivity.RestrictionDescription = ra.RestrictionDescription;
             baseActivity.RestrictionExpression = ra.RestrictionExpression;
             baseActivity.RestrictionFailText = ra.RestrictionFailText;
+            baseActivity.RestrictionRule = GetTransferId(context, ra.RestrictionRule);
             return baseActivity;
         }
 
@@ -803,7 +804,7 @@ namespace Calbetro.Tracker.Transfer
                 ? new Dictionary<QName, QName>()
                 : context.TransferContext.WorkflowTransitionsIdsMap;
 
-            if (transitionsMap != null && !string.IsNullOrWhiteSpace(transition.RelativeId))
+            if (transitionsMap != null && !string.IsNullOrWhiteSpace(transition?.RelativeId))
             {
                 var transitionQName = transition.RelativeId.ToQName();
                 if (transitionsMap.ContainsKey(transitionQName))

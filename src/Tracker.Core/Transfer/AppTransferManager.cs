@@ -350,6 +350,7 @@ namespace Calbetro.Tracker.Transfer
                     importConfig.WorkspaceId == null ? null : importConfig.WorkspaceId.ToArray(), qPrototype,
                     importConfig.AppConfig.AppName, appImportConfig.Config.PrototypeType, isSystemTransfer,
                     appImportConfig.Config.InstanceId);
+                if (qContainer == null) throw new WrongImportApplicationTypeException();
                 importConfig.AppConfig.Container = qContainer.ToClientString();
             }
             else
@@ -596,8 +597,8 @@ namespace Calbetro.Tracker.Transfer
                     Description = configuration.Description,
                     IdentifierColumn = configuration.IdentifierColumn,
                     Container = containerId,
-                    SourceContainers = new List<QName>() { containerId },
-                    SourcePrototypes = new List<QName>() { prototypeId },
+                    SourceContainers = sourceContainers.Distinct().ToList(),
+                    SourcePrototypes = sourcePrototypes.Distinct().ToList(),
                     Columns = configuration.Columns,
                     Filters = configuration.Filters,
                     Grouping = configuration.Grouping,
@@ -808,20 +809,21 @@ namespace Calbetro.Tracker.Transfer
                             : ctx.TransferContext.UsersMap[id]).ToList();
                 if (!currentExportTemplates.Contains(item.Fid))
                 {
+                    CreateNewExportTemplateId(ctx, item.Id.RelativeId.ToQName(), newExportTemplate);
+                }
+                else
+                {
+                    var templateId = ctx.Model.GetSubjects(Names.Prototype.TemplateFileId, Literals.CreateLiteral(item.Fid))
+                        .Intersect(ctx.Model.GetFacts(prototypeId, Names.Prototype.WordTemplate)).FirstOrDefault();
                     switch (resolve)
                     {
                         case ImportConflictResolveType.AbortOperation:
                             throw new Platform.ObjectWithThisIdAlreadyExists(item.Id);
-                        case ImportConflictResolveType.Rewrite:
-                            CreateNewExportTemplateId(ctx, item.Id.RelativeId.ToQName(), newExportTemplate);
-                            break;
-                        default:
+                        case ImportConflictResolveType.UseCurrent:
+                            newExportTemplate = new Dictionary<string, object>(Platform.Core.Application.Instance.UserObjectManager.Get(ctx, prototypeId.ToClientString())
+                                .GetObjects("wordTemplate").First(x => templateId.ToClientString().Equals(x.GetValueOrDefault("id"))));
                             break;
                     }
-                }
-                else
-                {
-                    var templateId = ctx.Model.GetSubjects(Names.Prototype.TemplateFileId, Literals.CreateLiteral(item.Fid)).FirstOrDefault();
                     if (templateId != null) newExportTemplate["id"] = templateId.ToClientString();
                     ctx.TransferContext.ExportTemplateIdsMap.Add(item.Id.RelativeId.ToQName(), templateId);
                 }
@@ -883,9 +885,9 @@ namespace Calbetro.Tracker.Transfer
             {
                 case PrototypeKind.TrackerPrototype:
                     return Core.Application.Instance.TrackerObjectManager.CreatePrototype(ctx, null, new Dictionary<string, object> { { "name", prototypeName } }).ToQName();
-                case PrototypeKind.TaskContainer:
-                    return Platform.Core.Application.Instance.PrototypeManager.Create(ctx, null, Platform.Core.Names.UserObject.UserObjectTemplate, new Dictionary<string, object> { { "name", prototypeName } });
                 case PrototypeKind.LibraryPrototype:
+                    return Platform.Core.Application.Instance.PrototypeManager.Create(ctx, null, Platform.Core.Names.UserObject.UserObjectTemplate, new Dictionary<string, object> { { "name", prototypeName } });
+                case PrototypeKind.TaskContainer:
                     return null;
                 default:
                     return null;
