@@ -73,7 +73,7 @@ namespace Calbetro.Tracker.Transfer
                 AppName = Serializer.GetInstanceName(ctx, qApp),
                 Container = qApp.ToClientString(),
                 PrototypeType = formSettings.ItemType,
-                Version = DictionaryExtension.GetValueOrDefault((Dictionary<string, object>) app.UserDataManager.GetCurrentUserInfo(ctx), "version"),
+                Version = DictionaryExtension.GetValueOrDefault(app.UserDataManager.GetCurrentUserInfo(ctx), "version"),
                 InstanceId = ctx.GetUId(qApp).ToQName(),
                 PrototypeInstanceId = ctx.GetUId(qPrototype).ToQName()
             };
@@ -204,22 +204,18 @@ namespace Calbetro.Tracker.Transfer
         private void FillWorkflowConfigurationStreams(RequestContext ctx, Dictionary<string, byte[]> streams, WorkflowConfiguration workflowConfig)
         {
             if (workflowConfig == null) return;
-            var attachments = new List<global::Calbetro.Platform.DomainModel.Attachment>();
+            var attachments = new List<Attachment>();
             attachments.AddRange(from workflowEvent in workflowConfig.Events
                                  where workflowEvent.CustomNotifications != null
                                  from customNotification in workflowEvent.CustomNotifications
-                                 select new { workflowEvent, customNotification }
-                    into a
-                                 where a.customNotification.Attachments != null
-                                 from attachment in a.customNotification.Attachments
+                                 where customNotification.Attachments != null
+                                 from attachment in customNotification.Attachments
                                  select attachment);
             attachments.AddRange(from transition in workflowConfig.Transitions
                                  where transition.CustomNotifications != null
                                  from customNotification in transition.CustomNotifications
-                                 select new { transition, customNotification }
-                    into a
-                                 where a.customNotification.Attachments != null
-                                 from attachment in a.customNotification.Attachments
+                                 where customNotification.Attachments != null
+                                 from attachment in customNotification.Attachments
                                  select attachment);
             foreach (var attachment in attachments)
             {
@@ -705,7 +701,7 @@ namespace Calbetro.Tracker.Transfer
                     {
                         if (transferedTransition == null) continue;
                         var uid = transferedTransition.Uid;
-                        var id = (QName)null;
+                        QName id = null;
                         if (objectsUidMap.TryGetValue(uid, out HashSet<QName> ids))
                         {
                             id = workflowTransitions.Intersect(ids).FirstOrDefault();

@@ -2,8 +2,6 @@ using Ionic.Zlib;
 
 namespace Calbetro.Tracker.Transfer
 {
-    #region MyRegion
-
     using System.IO;
     using Calbetro.Common;
     using Core;
@@ -19,8 +17,6 @@ namespace Calbetro.Tracker.Transfer
     using System.Linq;
     using Texts.Text.Cmw.Tracker.Exceptions;
     using Names = Calbetro.Platform.Core.Names;
-
-    #endregion
 
     public class SystemTransferManager
     {
