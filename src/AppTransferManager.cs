@@ -421,7 +421,7 @@ namespace Calbetro.Tracker.Transfer
 
             if (entry.FileName.StartsWith("Streams/") && !entry.FileName.Equals("Streams/"))
             {
-                var configStreamName = entry.FileName.Substring("Streams\\".Length);
+                var configStreamName = entry.FileName.Substring("Streams/".Length);
                 var uploadDir = WebConfiguration.UploadDir;
                 var targetPath = Path.Combine(uploadDir, configStreamName);
                 if (IsPathInsideFolder(uploadDir, targetPath))

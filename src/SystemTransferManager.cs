@@ -75,13 +75,13 @@ namespace Calbetro.Tracker.Transfer
                             zip.PutNextEntry("Global.json");
                             writer.WriteJson(globalConfiguration);
 
-                            zip.PutNextEntry("Apps\\");
+                            zip.PutNextEntry("Apps/");
                             foreach (var id in apps.Select(x => x.RelativeId))
                             {
                                 CreateAppConfigAsZip(context, id.ToQName(), zip, writer);
                             }
 
-                            zip.PutNextEntry("Customization\\");
+                            zip.PutNextEntry("Customization/");
                             zip.PutNextEntry(Path.Combine("Customization/", "Customization.json"));
                             writer.WriteJson(customization);
                             foreach (var baseConfiguration in customizationStreams)
@@ -358,7 +358,7 @@ namespace Calbetro.Tracker.Transfer
                         }
                         else
                         {
-                            var fileName = name.Substring("Customization\\".Length);
+                            var fileName = name.Substring("Customization/".Length);
                             using (var saveStream = new FileStream(GetUploadFilePath(fileName), FileMode.Create))
                             {
                                 memoryStream.WriteTo(saveStream);

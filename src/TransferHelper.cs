@@ -27,35 +27,35 @@ namespace Calbetro.Tracker.Transfer
         {
             if (accountsList != null)
             {
-                zip.PutNextEntry(Path.Combine(pathPrefix, "Users.json"));
+                zip.PutNextEntry(Path.Combine(pathPrefix, UsersFilePath));
                 ClientJsonSerializer.WriteJson(writer, accountsList);
             }
 
-            zip.PutNextEntry(Path.Combine(pathPrefix, @"ExportConfig.json"));
+            zip.PutNextEntry(Path.Combine(pathPrefix, ConfigFilePath));
             ClientJsonSerializer.WriteJson(writer, config.Config);
 
-            zip.PutNextEntry(Path.Combine(pathPrefix, @"EmailNotification.json"));
+            zip.PutNextEntry(Path.Combine(pathPrefix, EmailNotificationConfigFilePath));
             ClientJsonSerializer.WriteJson(writer, config.EmailNotifications);
 
-            zip.PutNextEntry(Path.Combine(pathPrefix, @"ExportTemplates.json"));
+            zip.PutNextEntry(Path.Combine(pathPrefix, ExportTemplatesFilePath));
             ClientJsonSerializer.WriteJson(writer, config.ExportTemplates);
 
-            zip.PutNextEntry(Path.Combine(pathPrefix, @"Workflow.json"));
+            zip.PutNextEntry(Path.Combine(pathPrefix, WorflowConfigFilePath));
             ClientJsonSerializer.WriteJson(writer, config.Workflow);
 
-            zip.PutNextEntry(Path.Combine(pathPrefix, @"Form.json"));
+            zip.PutNextEntry(Path.Combine(pathPrefix, FormFilePath));
             ClientJsonSerializer.WriteJson(writer, config.Form);
 
-            zip.PutNextEntry(Path.Combine(pathPrefix, @"Security.json"));
+            zip.PutNextEntry(Path.Combine(pathPrefix, SecurityFilePath));
             ClientJsonSerializer.WriteJson(writer, config.SecurityRoles);
 
-            zip.PutNextEntry(Path.Combine(pathPrefix, @"Properties.json"));
+            zip.PutNextEntry(Path.Combine(pathPrefix, PropertiesFilePath));
             ClientJsonSerializer.WriteJson(writer, config.Properties);
 
-            zip.PutNextEntry(Path.Combine(pathPrefix, @"Lists.json"));
+            zip.PutNextEntry(Path.Combine(pathPrefix, ListFilePath));
             ClientJsonSerializer.WriteJson(writer, config.Lists);
 
-            zip.PutNextEntry(Path.Combine(pathPrefix, @"EventTriggers.json"));
+            zip.PutNextEntry(Path.Combine(pathPrefix, EventTriggersFilePath));
             ClientJsonSerializer.WriteJson(writer, config.EventTriggers);
 
             var streamsPath = Path.Combine(pathPrefix, "Streams/");
