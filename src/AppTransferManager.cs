@@ -246,8 +246,8 @@ namespace Calbetro.Tracker.Transfer
                 {
                     var templateId = template.GetValueOrDefault("id");
                     var templateContent = ctx.Model.GetStreamSimple(templateId.ToQName(), Names.Prototype.TemplateFileStreamId).ToArray();
-                    var f = ctx.Model.GetAxiom(templateId.ToQName(), Names.Prototype.TemplateFileId).LocalName;
-                    streams.Add(f, templateContent);
+                    var fileId = ctx.Model.GetAxiom(templateId.ToQName(), Names.Prototype.TemplateFileId).LocalName;
+                    streams.Add(fileId, templateContent);
                 }
                 foreach (var template in templates)
                 {
@@ -398,18 +398,18 @@ namespace Calbetro.Tracker.Transfer
         private void FixTimeBasedTransitionsId(RequestContext ctx, WorkflowConfiguration workflowConfig,
             QName qPrototype)
         {
-            var userNumericId = workflowConfig.Events.Where(x => x.TimebasedTransition != null)
+            var eventUidsByTransition = workflowConfig.Events.Where(x => x.TimebasedTransition != null)
                 .ToDictionary(x => x.TimebasedTransition.Transition, x => x.Uid);
             var transitions = workflowConfig.Transitions;
             foreach (var transition in transitions)
             {
-                if (userNumericId.TryGetValue(transition.Id, out string uid))
+                if (eventUidsByTransition.TryGetValue(transition.Id, out string uid))
                 {
                     var id = GetWorkflowObjectByUidAndPrototype(ctx, transition.Uid, qPrototype, Tracker.Core.Names.Workflow.Transitions);
                     if (id == null) continue;
-                    var event1 = GetWorkflowObjectByUidAndPrototype(ctx, uid, qPrototype, Tracker.Core.Names.Workflow.Events);
-                    if (event1 == null) continue;
-                    ctx.Model.ReplaceFactObject(event1, Tracker.Core.Names.Workflow.EventAutoTransition, id);
+                    var qEvent = GetWorkflowObjectByUidAndPrototype(ctx, uid, qPrototype, Tracker.Core.Names.Workflow.Events);
+                    if (qEvent == null) continue;
+                    ctx.Model.ReplaceFactObject(qEvent, Tracker.Core.Names.Workflow.EventAutoTransition, id);
                 }
             }
         }
@@ -556,13 +556,13 @@ namespace Calbetro.Tracker.Transfer
         {
             var app = Platform.Core.Application.Instance;
             var eventTriggerIds = context.Model.GetSubjects(Names.Activity.EventTriggerSourcePrototype, qPrototype);
-            foreach (var utrigger in eventTriggerIds)
+            foreach (var triggerId in eventTriggerIds)
             {
-                app.ActivityManager.RemoveEventTrigger(context, utrigger);
+                app.ActivityManager.RemoveEventTrigger(context, triggerId);
             }
-            foreach (var notification in triggers)
+            foreach (var trigger in triggers)
             {
-                app.ActivityManager.CreateEventTrigger(context, notification.ToEventTrigger(context,  qPrototype));
+                app.ActivityManager.CreateEventTrigger(context, trigger.ToEventTrigger(context,  qPrototype));
             }
         }
 

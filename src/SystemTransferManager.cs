@@ -84,10 +84,10 @@ namespace Calbetro.Tracker.Transfer
                             zip.PutNextEntry("Customization/");
                             zip.PutNextEntry(Path.Combine("Customization/", "Customization.json"));
                             writer.WriteJson(customization);
-                            foreach (var baseConfiguration in customizationStreams)
+                            foreach (var logoFile in customizationStreams)
                             {
-                                zip.PutNextEntry(Path.Combine("Customization/", baseConfiguration.FileId));
-                                zip.Write(baseConfiguration.Content, 0, baseConfiguration.Content.Length);
+                                zip.PutNextEntry(Path.Combine("Customization/", logoFile.FileId));
+                                zip.Write(logoFile.Content, 0, logoFile.Content.Length);
                             }
 
                             zip.PutNextEntry("RequestorPages.json");
@@ -105,8 +105,8 @@ namespace Calbetro.Tracker.Transfer
         public void CreateAppConfigAsZip(RequestContext context, QName applicationId, ZipOutputStream zip,
             StreamWriter writer)
         {
-            var presenter = context.Model.GetFact(applicationId, Names.Container.PrototypeId);
-            var appConfiguration = _appTransferManager.GetApplicationTransferConfig(context, applicationId, presenter);
+            var qPrototype = context.Model.GetFact(applicationId, Names.Container.PrototypeId);
+            var appConfiguration = _appTransferManager.GetApplicationTransferConfig(context, applicationId, qPrototype);
             var appUId = context.GetUId(applicationId);
             var root = Path.Combine("Apps/", appUId);
             TransferHelper.CreateApplicationZipStructure(writer, zip, root, appConfiguration);
@@ -378,7 +378,7 @@ namespace Calbetro.Tracker.Transfer
                         {
                             applicationConfigurations.Add(appId, new ApplicationImportConfig());
                         }
-                        var context = applicationConfigurations[appId];
+                        var appImportConfig = applicationConfigurations[appId];
                         var singleName = Path.GetFileName(name);
                         if (name.Contains("Streams/"))
                         {
@@ -391,7 +391,7 @@ namespace Calbetro.Tracker.Transfer
                         var appManager = new AppTransferManager();
                         if (name.EndsWith(".json"))
                         {
-                            appManager.CreateApplicationImportJsonConfig(memoryStream, singleName, settings, ref context, true);
+                            appManager.CreateApplicationImportJsonConfig(memoryStream, singleName, settings, ref appImportConfig, true);
                         }
                     }
                     switch (name)
@@ -566,8 +566,8 @@ namespace Calbetro.Tracker.Transfer
                     }
                     appInstance.Users = transferModel.Users;
                     var needWorkspaceuId = false;
-                    var container = TransferHelper.GetContainerTypePredicate(appInstance.Config.PrototypeType);
-                    var containerSubject = ctx.GetSubjectByPesistentId(container, appInstance.Config.InstanceId.ToClientString());
+                    var containerType = TransferHelper.GetContainerTypePredicate(appInstance.Config.PrototypeType);
+                    var containerSubject = ctx.GetSubjectByPesistentId(containerType, appInstance.Config.InstanceId.ToClientString());
                     if (containerSubject == null)
                     {
                         var workspacesId = transferModel.Workspaces.Workspaces
@@ -613,21 +613,21 @@ namespace Calbetro.Tracker.Transfer
                 }
             }
 
-            foreach (var triggers in importedApps)
+            foreach (var item in importedApps)
             {
                     try
                     {
-                        if (!triggers.Value.EventTriggers.Any())
+                        if (!item.Value.EventTriggers.Any())
                         {
                             continue;
                         }
-                        ctx.TransferContext = triggers.Value.TransferContext;
-                        _appTransferManager.ImportEventTriggers(ctx, triggers.Value.EventTriggers, triggers.Key.PrototypeId);
+                        ctx.TransferContext = item.Value.TransferContext;
+                        _appTransferManager.ImportEventTriggers(ctx, item.Value.EventTriggers, item.Key.PrototypeId);
                     }
                     catch (Exception ex)
                     {
-                        importErrors.Add(ExceptionHandler(ex, TransferredObject.Application, triggers.Key.Container.ToQName(),
-                            triggers.Key.InstanceId.ToClientString(), triggers.Key.AppName));
+                        importErrors.Add(ExceptionHandler(ex, TransferredObject.Application, item.Key.Container.ToQName(),
+                            item.Key.InstanceId.ToClientString(), item.Key.AppName));
                     }
             }
             return importErrors;
@@ -729,10 +729,10 @@ namespace Calbetro.Tracker.Transfer
                     {
                         var appConfig = importedApplications.FirstOrDefault(x =>
                             x.Config.InstanceId.ToClientString().Equals(application.PersistentId));
-                        var container = TransferHelper.GetContainerTypePredicate(appConfig != null
+                        var containerType = TransferHelper.GetContainerTypePredicate(appConfig != null
                             ? appConfig.Config.PrototypeType
                             : default(PrototypeKind));
-                        var requestorApplication = ctx.GetSubjectByPesistentId(container, application.PersistentId);
+                        var requestorApplication = ctx.GetSubjectByPesistentId(containerType, application.PersistentId);
                         if (requestorApplication == null)
                         {
                             throw new ApplicationWithThisUIdNotFoundException(application.PersistentId);

@@ -946,37 +946,37 @@ namespace Calbetro.Tracker.Transfer
         /// <summary>
         ///     Конвертация из WorkflowTransitionConfiguration в TransferWorkflowTransitionConfiguration.
         /// </summary>
-        /// <param name="eventConfig">Конфигурация переходов.</param>
+        /// <param name="transitionConfig">Конфигурация переходов.</param>
         /// <returns>Конфигурация переходов.</returns>
         private static TransferWorkflowTransitionConfiguration ToTransferWorkflowTransitionConfiguration(
-            this WorkflowTransitionConfiguration eventConfig, RequestContext context)
+            this WorkflowTransitionConfiguration transitionConfig, RequestContext context)
         {
             return new TransferWorkflowTransitionConfiguration
             {
-                Id = eventConfig.Id == null ? null : eventConfig.Id.ToClientString(),
-                Name = eventConfig.Name,
-                Uid = eventConfig.Uid,
+                Id = transitionConfig.Id == null ? null : transitionConfig.Id.ToClientString(),
+                Name = transitionConfig.Name,
+                Uid = transitionConfig.Uid,
                 AutoFillFields =
-                    eventConfig.AutoFillFields == null
+                    transitionConfig.AutoFillFields == null
                         ? null
-                        : eventConfig.AutoFillFields.Select(ToTransferTrigger).ToList(),
+                        : transitionConfig.AutoFillFields.Select(ToTransferTrigger).ToList(),
                 CustomNotifications =
-                    eventConfig.CustomNotifications == null
+                    transitionConfig.CustomNotifications == null
                         ? null
-                        : eventConfig.CustomNotifications.Select(ToTransferCustomNotification).ToList(),
+                        : transitionConfig.CustomNotifications.Select(ToTransferCustomNotification).ToList(),
                 Validators =
-                    eventConfig.Validators == null
+                    transitionConfig.Validators == null
                         ? null
-                        : eventConfig.Validators.Select(ToTransferValidationRule).ToList(),
+                        : transitionConfig.Validators.Select(ToTransferValidationRule).ToList(),
                 WebServiceCalls =
-                    eventConfig.WebServiceCalls == null
+                    transitionConfig.WebServiceCalls == null
                         ? null
-                        : eventConfig.WebServiceCalls.Select(x => ToTransferWebServiceCall(x, context)).ToList(),
-                Actors = eventConfig.Actors == null ? null : eventConfig.Actors.Select(x => x.ToClientString()).ToList(),
-                Source = eventConfig.Source == null ? null : eventConfig.Source.ToClientString(),
-                SourceUid = eventConfig.SourceUid,
-                Target = eventConfig.Target == null ? null : eventConfig.Target.ToClientString(),
-                TargetUid = eventConfig.TargetUid
+                        : transitionConfig.WebServiceCalls.Select(x => ToTransferWebServiceCall(x, context)).ToList(),
+                Actors = transitionConfig.Actors == null ? null : transitionConfig.Actors.Select(x => x.ToClientString()).ToList(),
+                Source = transitionConfig.Source == null ? null : transitionConfig.Source.ToClientString(),
+                SourceUid = transitionConfig.SourceUid,
+                Target = transitionConfig.Target == null ? null : transitionConfig.Target.ToClientString(),
+                TargetUid = transitionConfig.TargetUid
             };
         }
 
@@ -1259,40 +1259,40 @@ namespace Calbetro.Tracker.Transfer
         /// <summary>
         ///     Конвертация из TransferWorkflowTransitionConfiguration в WorkflowTransitionConfiguration.
         /// </summary>
-        /// <param name="eventConfig">Конфигурация переходов.</param>
+        /// <param name="transitionConfig">Конфигурация переходов.</param>
         /// <returns>Конфигурация переходов.</returns>
         private static WorkflowTransitionConfiguration ToWorkflowTransitionConfiguration(
-            this TransferWorkflowTransitionConfiguration eventConfig, RequestContext context)
+            this TransferWorkflowTransitionConfiguration transitionConfig, RequestContext context)
         {
             return new WorkflowTransitionConfiguration()
             {
-                Id = eventConfig.Id == null ? null : eventConfig.Id.ToQName(),
-                Name = eventConfig.Name,
-                Uid = eventConfig.Uid,
+                Id = transitionConfig.Id == null ? null : transitionConfig.Id.ToQName(),
+                Name = transitionConfig.Name,
+                Uid = transitionConfig.Uid,
                 AutoFillFields =
-                    eventConfig.AutoFillFields == null
+                    transitionConfig.AutoFillFields == null
                         ? null
-                        : eventConfig.AutoFillFields.Select(x => x.ToTrigger()).ToList(),
+                        : transitionConfig.AutoFillFields.Select(x => x.ToTrigger()).ToList(),
                 CustomNotifications =
-                    eventConfig.CustomNotifications == null
+                    transitionConfig.CustomNotifications == null
                         ? null
-                        : eventConfig.CustomNotifications.Select(x => x.ToCustomNotification(context)).ToList(),
+                        : transitionConfig.CustomNotifications.Select(x => x.ToCustomNotification(context)).ToList(),
                 Validators =
-                    eventConfig.Validators == null
+                    transitionConfig.Validators == null
                         ? null
-                        : eventConfig.Validators.Select(x => x.ToValidationRule()).ToList(),
+                        : transitionConfig.Validators.Select(x => x.ToValidationRule()).ToList(),
                 WebServiceCalls =
-                    eventConfig.WebServiceCalls == null
+                    transitionConfig.WebServiceCalls == null
                         ? null
-                        : eventConfig.WebServiceCalls.Select(x => x.ToWebServiceCall(context)).ToList(),
+                        : transitionConfig.WebServiceCalls.Select(x => x.ToWebServiceCall(context)).ToList(),
                 Actors =
-                    eventConfig.Actors == null
+                    transitionConfig.Actors == null
                         ? null
-                        : FixAccounts(context.TransferContext, eventConfig.Actors.Select(x => x.ToQName())),
-                Source = eventConfig.Source == null ? null : eventConfig.Source.ToQName(),
-                SourceUid = eventConfig.SourceUid,
-                Target = eventConfig.Target == null ? null : eventConfig.Target.ToQName(),
-                TargetUid = eventConfig.TargetUid
+                        : FixAccounts(context.TransferContext, transitionConfig.Actors.Select(x => x.ToQName())),
+                Source = transitionConfig.Source == null ? null : transitionConfig.Source.ToQName(),
+                SourceUid = transitionConfig.SourceUid,
+                Target = transitionConfig.Target == null ? null : transitionConfig.Target.ToQName(),
+                TargetUid = transitionConfig.TargetUid
             };
         }
 
@@ -1358,15 +1358,15 @@ namespace Calbetro.Tracker.Transfer
         private static CustomNotification ToCustomNotification(this TransferCustomNotification notificationSettings,
             RequestContext context)
         {
-            var notificationIdsMap = context.TransferContext.ExportTemplateIdsMap;
+            var exportTemplateIdsMap = context.TransferContext.ExportTemplateIdsMap;
             var templateFromNotification = notificationSettings.ItemExportTemplates;
             var templates = new List<QName>();
 
             if (templateFromNotification != null)
             {
                 var templatesToGet = templateFromNotification.Select(x => x.ToQName()).ToList();
-                templates.AddRange(notificationIdsMap.Keys.Where(templatesToGet.Contains).Select(
-                    oldIds => notificationIdsMap[oldIds]));
+                templates.AddRange(exportTemplateIdsMap.Keys.Where(templatesToGet.Contains).Select(
+                    oldId => exportTemplateIdsMap[oldId]));
             }
 
             return new CustomNotification()
@@ -1518,10 +1518,10 @@ namespace Calbetro.Tracker.Transfer
             foreach (var actor in actors)
             {
                 var actorId = actor.ToClientString();
-                string oldActor;
-                if (tctx.UsersMap.TryGetValue(actorId, out oldActor))
+                string mappedActor;
+                if (tctx.UsersMap.TryGetValue(actorId, out mappedActor))
                 {
-                    actorsResult.Add(oldActor.ToQName());
+                    actorsResult.Add(mappedActor.ToQName());
                 }
                 else if (tctx.TransferedProperties.Contains(actorId))
                 {
