@@ -791,7 +791,8 @@ namespace Calbetro.Tracker.Transfer
         {
             // Берем список шаблонов отчетов из прототипа
             var fixedExportTemplate = new List<Dictionary<string, object>>();
-            var currentExportTemplates = ctx.Model.GetFacts(prototypeId, Names.Prototype.WordTemplate).Select(x => ctx.Model.GetFact<string>(x, Names.Prototype.TemplateFileId)).Where(x=>x!=null).ToList();
+            var prototypeTemplates = ctx.Model.GetFacts(prototypeId, Names.Prototype.WordTemplate).ToList();
+            var currentExportTemplates = prototypeTemplates.Select(x => ctx.Model.GetFact<string>(x, Names.Prototype.TemplateFileId)).Where(x=>x!=null).ToList();
             foreach (var item in exportTemplates)
             {
                 // Переводим значение исходного шаблона отчета в нужный формат (удаляем id)
@@ -810,7 +811,7 @@ namespace Calbetro.Tracker.Transfer
                 else
                 {
                     var templateId = ctx.Model.GetSubjects(Names.Prototype.TemplateFileId, Literals.CreateLiteral(item.Fid))
-                        .Intersect(ctx.Model.GetFacts(prototypeId, Names.Prototype.WordTemplate)).FirstOrDefault();
+                        .Intersect(prototypeTemplates).FirstOrDefault();
                     switch (resolve)
                     {
                         case ImportConflictResolveType.AbortOperation:
